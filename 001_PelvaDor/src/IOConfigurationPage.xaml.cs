@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Data;
 using Telerik.Windows.Controls.GridView;
-using PelvaDor.Parameters.VT700Configuration;
+using static PelvaDor.Parameters.VT700Configuration;
 using System;
 
 namespace PelvaDor

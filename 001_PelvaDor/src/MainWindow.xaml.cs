@@ -28,6 +28,14 @@ namespace PelvaDor
         }
 
         /// <summary>
+        /// The values of ApplicationPrivilegeLevel above 0, the level everyone has.
+        /// </summary>
+        public static class UserAccountLevels
+        {
+            public const int Administrator = 1;
+        }
+
+        /// <summary>
         /// Initializes a new instance of the MainWindow class.
         /// </summary>
         public MainWindow()
@@ -93,7 +101,7 @@ namespace PelvaDor
             // A cancelled or closed dialog gives false or null, so the current page stays.
             if (ok.HasValue && ok.Value)
             {
-                if (prompt.Next == SaveDiscardChangesDialog.DialogResponse.SaveChanges)
+                if (prompt.Next == SaveDiscardChangesDialog.NextAction.Save)
                 {
                     // The wait cursor covers the send to the device and is reset afterwards.
                     // Choosing discard navigates without sending anything.

@@ -1384,7 +1384,7 @@ namespace PelvaDor.Parameters
                 get { return owner.ResonantFrequency; }
                 set
                 {   owner.ResonantFrequency = value;
-                    if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("ResonantFrequency"));
+                    if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("Frequency"));
                 }
             }
 			public double Phase
@@ -1392,7 +1392,7 @@ namespace PelvaDor.Parameters
                 get { return owner.ResonantPhase; }
                 set
                 {   owner.ResonantPhase = value;
-                    if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("ResonantPhase"));
+                    if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("Phase"));
                 }
             }
 			#endregion
