@@ -19,6 +19,7 @@ namespace PelvaDor
         public ChooseSerialPortDialog()
         {
             InitializeComponent();
+            SerialPortList.ItemsSource = System.IO.Ports.SerialPort.GetPortNames();
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)

@@ -55,6 +55,7 @@ namespace PelvaDor {
                     if (!modbusConn.IsOpen)
                     {
                         ChooseSerialPortDialog dialog = new ChooseSerialPortDialog();
+                        dialog.DataContext = modbusConn;
                         dialog.Owner = System.Windows.Application.Current.MainWindow;
                         bool? res = dialog.ShowDialog();
                         if (res != null && res.Value)
