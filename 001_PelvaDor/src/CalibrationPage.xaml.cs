@@ -517,6 +517,8 @@ namespace PelvaDor
 
             try
             {
+                Directory.CreateDirectory(baseFolder);
+
                 // The output is indented with CRLF line endings, and XmlWriter.Create replaces any
                 // existing file of the same name.
                 XmlWriterSettings settings = new XmlWriterSettings
@@ -574,7 +576,7 @@ namespace PelvaDor
 
         private void ConfigurationGrid_ElementExporting(object sender, GridViewElementExportingEventArgs e)
         {
-            GridViewDataColumn dataColumn = e.Context as GridViewDataColumn;
+            Telerik.Windows.Controls.GridViewColumn dataColumn = e.Context as Telerik.Windows.Controls.GridViewColumn;
             // Cancelling export of the Action column keeps the Start and Stop buttons out of the
             // saved tables.
             if ((dataColumn != null) && (dataColumn.UniqueName == "Action"))
@@ -585,7 +587,7 @@ namespace PelvaDor
 
         private void ValidationGrid_ElementExporting(object sender, GridViewElementExportingEventArgs e)
         {
-            GridViewDataColumn dataColumn = e.Context as GridViewDataColumn;
+            Telerik.Windows.Controls.GridViewColumn dataColumn = e.Context as Telerik.Windows.Controls.GridViewColumn;
             if ((dataColumn != null) && (dataColumn.UniqueName == "Action"))
             {
                 e.Cancel = true;
