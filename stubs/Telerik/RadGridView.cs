@@ -76,8 +76,14 @@ namespace Telerik.Windows.Controls
         {
             return new XElement(ss + "Row", values.Select(value =>
                 new XElement(ss + "Cell", new XElement(ss + "Data",
-                    new XAttribute(ss + "Type", value is IConvertible && !(value is string) && !(value is bool) ? "Number" : "String"),
+                    new XAttribute(ss + "Type", IsNumber(value) ? "Number" : "String"),
                     value))));
+        }
+
+        private static bool IsNumber(object value)
+        {
+            TypeCode code = Convert.GetTypeCode(value);
+            return code >= TypeCode.SByte && code <= TypeCode.Decimal;
         }
 
         /// <summary>
