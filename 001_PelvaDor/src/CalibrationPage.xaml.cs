@@ -244,7 +244,8 @@ namespace PelvaDor
 
         private void DisplayValidationGrid_Deleting(object sender, GridViewDeletingEventArgs e)
         {
-            e.Cancel = DisplayValidationGrid.Items.Count <= 1;
+            // The temperature grids share this handler, so the rows counted are the sender's.
+            e.Cancel = ((RadGridView)sender).Items.Count <= 1;
         }
 
         private void DisplayConfigurationsGrid_Deleted(object sender, GridViewDeletedEventArgs e)
@@ -284,6 +285,22 @@ namespace PelvaDor
                 {
                     val.Index = i + 1;
                 }
+            }
+        }
+
+        private void TemperatureCalibrationGrid_Deleted(object sender, GridViewDeletedEventArgs e)
+        {
+            // Serves the Temperature and Dome Temperature grids: their rows are removed from the
+            // configuration and the rows left are numbered 1..n again.
+            foreach (VT700Configuration.TemperatureCalibrationProcedure item in e.Items.Cast<VT700Configuration.TemperatureCalibrationProcedure>().ToList())
+            {
+                item.Remove();
+            }
+
+            RadGridView grid = (RadGridView)sender;
+            for (int i = 0; i < grid.Items.Count; i++)
+            {
+                ((VT700Configuration.TemperatureCalibrationProcedure)grid.Items[i]).Index = i + 1;
             }
         }
 
