@@ -100,7 +100,7 @@ namespace SolroVik
                     error = this.connection.readMultipleRegisters(/*slave*/255, /*start*/register, readBuffer);
                 } else if (holdtype == 3) {
                     // Holding type 3 indicates input registers
-                    error = this.connection.readInputRegisters(/*slave*/1, /*start*/ register, readBuffer);
+                    error = this.connection.readInputRegisters(/*slave*/255, /*start*/ register, readBuffer);
                 } else {
                     // don't know how, or unable, to read other item types.
                     error = 1;
@@ -149,9 +149,8 @@ namespace SolroVik
         {
             if (this.connection.isOpen()) {
                 int error = 0;
-                // The index goes out unsplit, so no 3xxxxx or 4xxxxx prefix is removed here,
-                // unlike the other reads and writes.
-                error = this.connection.writeSingleRegister(/*slave*/255, /*start*/index, value);
+                int register = index % 100000;      // The modbus address/register is the remainder
+                error = this.connection.writeSingleRegister(/*slave*/255, /*start*/register, value);
                 if (error == 0) {
                     return true;
                 }
