@@ -68,18 +68,19 @@ namespace PelvaDor.Parameters
                                             .Select(assembly => System.IO.Path.GetDirectoryName(assembly.CodeBase.Replace("file:///", ""))).FirstOrDefault() + "/";
                 }
 
-                FileStream strm= new FileStream(path + _filename, FileMode.Open, FileAccess.Read);
+                using (FileStream strm= new FileStream(path + _filename, FileMode.Open, FileAccess.Read))
                 using (XmlReader reader = XmlReader.Create(strm))
                 {
                     Map = XDocument.Load(reader, LoadOptions.None);
                 }
-                strm.Close();
 
                 // Load the schema
                 {
                     // The schema is loaded by file name only, from the same directory as the
                     // configuration. Any directory part of the Schema attribute is dropped.
                     string schemaFile = Map.Root.Attribute("Schema").Value;
+                    Schema = new XmlSchemaSet();
+                    ModbusMappings.Clear();
                     {
                         XmlReaderSettings settings = new XmlReaderSettings();
                         settings.DtdProcessing = DtdProcessing.Ignore;
@@ -405,7 +406,7 @@ namespace PelvaDor.Parameters
                             {
                                 // List members print as an array of the item property's type name,
                                 // sized by maxOccurs.
-                                stream.WriteLine(" {0} {1}[{2}];", cdt.Properties.First().Name, item.Name, cdt.Properties.First().ArraySize);
+                                stream.WriteLine(" {0} {1}[{2}];", cdt.Properties.First().Type, item.Name, cdt.Properties.First().ArraySize);
                             }
                             else
                             {
@@ -522,10 +523,10 @@ namespace PelvaDor.Parameters
                                         bool ListType = true;
                                         // Each item replaces the previous entry, so a list with
                                         // several item kinds keeps only the last. The array size
-                                        // is the item's maxOccurs, and an unbounded maxOccurs does
-                                        // not fit in an int.
+                                        // is the item's maxOccurs; an unbounded maxOccurs becomes
+                                        // int.MaxValue, which the section's MaxArrayCount bounds.
                                         ConfigDataType type = new ConfigDataType(this, qualifiedName.Name, ListType);
-                                        ConfigDataTypeProperty prop = new ConfigDataTypeProperty(type, item.Name + "s", item.SchemaTypeName.Name, (int)item.MaxOccurs, false);
+                                        ConfigDataTypeProperty prop = new ConfigDataTypeProperty(type, item.Name + "s", item.SchemaTypeName.Name, (int)Math.Min(item.MaxOccurs, int.MaxValue), false);
                                         type.Properties.Add(prop);
                                         DataTypes[qualifiedName.Name] = type;
                                     }
@@ -546,7 +547,7 @@ namespace PelvaDor.Parameters
                 {
                     // Repeated children become arrays whose name gets an "s" suffix. A single
                     // child keeps its own name with size 0.
-                    int arraysize = (item.MaxOccurs > 1) ? (int)item.MaxOccurs : 0;
+                    int arraysize = (item.MaxOccurs > 1) ? (int)Math.Min(item.MaxOccurs, int.MaxValue) : 0;
                     string attrname = (arraysize > 0) ? item.Name + "s" : item.Name;
                     ConfigDataTypeProperty prop= new ConfigDataTypeProperty(type, attrname, item.SchemaTypeName.Name, arraysize, false);
                     type.Properties.Add(prop);
@@ -578,16 +579,17 @@ namespace PelvaDor.Parameters
                     ConfigDataTypeProperty property = new ConfigDataTypeProperty(type, attribute.Name, attrType, 0, isBuiltIn);
                     type.Properties.Add(property);
 
-                    // Missing annotations or documentation throw here and are swallowed. The
-                    // property is already added, only without its descriptions.
+                    // An attribute without annotation or documentation gets no Documentation but
+                    // still gets its type descriptions. Other errors are swallowed; the property is
+                    // already added, only without its descriptions.
                     try
                     {
-                        XmlSchemaDocumentation doc = attribute.Annotation.Items.OfType<XmlSchemaDocumentation>().FirstOrDefault();
+                        XmlSchemaDocumentation doc = attribute.Annotation?.Items.OfType<XmlSchemaDocumentation>().FirstOrDefault();
 
                         // Get lead in text
-                        property.Documentation = doc.Markup.First().InnerText;
+                        property.Documentation = doc?.Markup?.FirstOrDefault()?.InnerText;
 
-                        if (doc.Source != null)
+                        if (doc?.Source != null)
                         {
                             property.TypeDescription = doc.Source;
                             property.VisibleTypeName = doc.Source;
@@ -1069,8 +1071,9 @@ namespace PelvaDor.Parameters
             public int ComputeRegisterSlots(string prefix, Dictionary<string, int> mappings, int startingIndex, int maxArrayCount, int maxBlockSize)
             {
                 // Arrays longer than the section's MaxArrayCount would overrun the block reserved
-                // per element, so they are rejected before any register is assigned.
-                if (ArraySize > maxArrayCount)
+                // per element, so they are rejected before any register is assigned. An unbounded
+                // array (int.MaxValue) takes MaxArrayCount elements.
+                if (ArraySize > maxArrayCount && ArraySize != int.MaxValue)
                 {
                     throw new ApplicationException("DataType " + Owner.Name + "." + Name + " array size is " + ArraySize + ", exceeds maximum of " + maxArrayCount);
                 }
@@ -1088,7 +1091,7 @@ namespace PelvaDor.Parameters
                     // Array elements are numbered from 1. In a list type the key is the prefix
                     // plus the number, for example "Alarms2". Otherwise the property name follows,
                     // as in "Cfg_Zone3" followed by "_Names"-style suffixes ("prefix3_Name").
-                    for (int i = 1; i <= ArraySize; i++)
+                    for (int i = 1; i <= Math.Min(ArraySize, maxArrayCount); i++)
                     {
                         string nested = (Owner.IsListType) ? prefix + i : prefix + i + "_" + Name;
                         // Built-in and enum values take SlotsRequired registers each. Nested
