@@ -332,7 +332,7 @@ namespace PelvaDor.Parameters
                             element.SetAttributeValue("LowerValue", VT700Configuration.TocPxg(value.Value, u, DensityForConversion));
 						else element.SetAttributeValue("LowerValue", value);
 						
-						if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("LowerValue"));
+						if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("Min"));
 					}
 				}
 			}
@@ -365,7 +365,7 @@ namespace PelvaDor.Parameters
                             element.SetAttributeValue("UpperValue", VT700Configuration.TocPxg(value.Value, u, DensityForConversion));
 						else element.SetAttributeValue("UpperValue", value);
 						
-						if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("UpperValue"));
+						if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("Max"));
 					}
 				}
 			}
@@ -677,7 +677,7 @@ namespace PelvaDor.Parameters
 							element.SetAttributeValue("LowerValue", VT700Configuration.TocPxg(value.Value, u, DensityForConversion));
 						else element.SetAttributeValue("LowerValue", value);
 
-						if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("LowerValue"));
+						if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("Min"));
 					}
 				}
 			}
@@ -711,7 +711,7 @@ namespace PelvaDor.Parameters
 							element.SetAttributeValue("UpperValue", VT700Configuration.TocPxg(value.Value, u, DensityForConversion));
 						else element.SetAttributeValue("UpperValue", value);
 
-						if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("UpperValue"));
+						if (this.PropertyChanged != null) this.PropertyChanged(this, new PropertyChangedEventArgs("Max"));
 					}
 				}
 			}
@@ -1446,8 +1446,9 @@ namespace PelvaDor.Parameters
                               // The sweep keeps going while the device reports phase 1000 or
                               // frequency 0. The loop starts by writing 1000000 to the phase
                               // register, which reads back as 1000 after the divide by 1000, so a
-                              // changed phase or a non-zero frequency is what ends the loop.
-                              this.IsOperationInProgress = this.Phase == 1000 || this.Frequency == 0;
+                              // changed phase or a non-zero frequency is what ends the loop. A
+                              // sweep stopped by EndSweep stays stopped.
+                              this.IsOperationInProgress = this.IsOperationInProgress && (this.Phase == 1000 || this.Frequency == 0);
                           });
 
                           Thread.Sleep(1000);
@@ -1596,12 +1597,11 @@ namespace PelvaDor.Parameters
             .Select(assembly => System.IO.Path.GetDirectoryName(assembly.CodeBase.Replace("file:///", ""))).FirstOrDefault();
           _filename = example_files + "/" + _filename;
         }
-        var fs = new System.IO.FileStream(_filename, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+        using (var fs = new System.IO.FileStream(_filename, System.IO.FileMode.Open, System.IO.FileAccess.Read))
         using (var reader = XmlTextReader.Create(fs))
         {
           Configuration = XDocument.Load(reader, LoadOptions.None);
         }
-        fs.Close();
 
         // The first configuration loaded becomes the defaults for the life of this object. Loading
         // later files does not replace it.
@@ -1973,6 +1973,7 @@ namespace PelvaDor.Parameters
     // logged and do not keep entries queued.
     Changes.Clear();
     OriginalValues.Clear();
+    ElementChanges.Clear();
     IsDirty = false;
   }
   
@@ -2344,9 +2345,9 @@ namespace PelvaDor.Parameters
     // make sure the first zero-valued element has had its other valued attributes arranged just so
     var blanks = subElements.Where(node => (float)node.Attribute(attributeName) == 0.0).ToList();
 
-    // When every row is blank, the first one is kept as a placeholder, so the list is never left
-    // empty. Otherwise all blank rows are dropped.
-    XElement last = blanks.Count == subElements.Count() ? subElements.First() : null;
+    // When every row is blank, the first one is kept as a placeholder, so a list with rows is never
+    // left empty. Otherwise all blank rows are dropped.
+    XElement last = blanks.Count == subElements.Count() ? subElements.FirstOrDefault() : null;
     foreach (XElement node in blanks)
     {
 	  if (node != last) node.Remove();
