@@ -43,6 +43,8 @@ namespace PelvaDor.Tests
         {
             Value("Count").DWORDValue = 7;
             Assert.Equal(7u, Value("Count").DWORDValue);
+            Value("Large").DWORDValue = 4294967295;
+            Assert.Equal(4294967295u, Value("Large").DWORDValue);
             // Any non-zero DWORD reads as true.
             Assert.True(Value("Count").BooleanValue);
 

@@ -497,11 +497,23 @@ namespace PelvaDor
                 PageTab.UpdateLayout();
                 PageTab.SelectedIndex = sel;
 
+                // Reading the stored alternate folder may throw; as in SelectFolder_Click, a failure
+                // counts as no alternate folder.
+                string altFolder = null;
+                try
+                {
+                    altFolder = AltFolderPath.StringValue;
+                }
+                catch (Exception)
+                {
+                    // ignore exception
+                }
+
                 // The && short-circuits, so the alternate folder is only written after the user's
                 // folder has succeeded. The success message appears only when both succeed. A
                 // failure has already shown its own message inside SaveDataset.
                 if (SaveDataset(configData, CalibrationFolder) && 
-                    SaveDataset(configData, AltFolderPath.StringValue))
+                    SaveDataset(configData, altFolder))
                 {
                     MessageBox.Show("Successfully saved configuration", "Success");
                 }

@@ -138,7 +138,7 @@ namespace PelvaDor {
             this._contentLoaded = true;
         }
         static HomePage() {
-            PelvaDor.HomePage.AppVersionProperty = System.Windows.DependencyProperty.Register("AppVersion", typeof(System.Version), typeof(PelvaDor.MainWindow), new System.Windows.UIPropertyMetadata(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version));
+            PelvaDor.HomePage.AppVersionProperty = System.Windows.DependencyProperty.Register("AppVersion", typeof(System.Version), typeof(PelvaDor.HomePage), new System.Windows.UIPropertyMetadata(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version));
         }
     }
 }

@@ -184,9 +184,9 @@ namespace PelvaDor
                 }
                 else
                 {
-                    // On acceptance, this button becomes the one to return to after a later
-                    // refusal.
-                    currentSelection = sButton;
+                    // On acceptance, this radio button becomes the one to return to after a later
+                    // refusal; an accepted Exit leaves the selection as it was.
+                    if (sButton != null) currentSelection = sButton;
                 }                
             }
         }

@@ -57,8 +57,8 @@ namespace PelvaDor
 
             set
             {
-                // set the registry
-                Registry.SetValue(this.KeyRoot, this.KeyValue, value, RegistryValueKind.DWord);
+                // set the registry; the bits go in as a signed int, so large values are kept
+                Registry.SetValue(this.KeyRoot, this.KeyValue, unchecked((int)value), RegistryValueKind.DWord);
             }
         }
 
@@ -115,8 +115,10 @@ namespace PelvaDor
             {
                 // Opens the key writable, creating it if absent; any error, including a missing
                 // value, is ignored.
-                regKey = regKey.CreateSubKey(key);
-                regKey.DeleteValue(this.KeyValue);
+                using (RegistryKey subKey = regKey.CreateSubKey(key))
+                {
+                    subKey.DeleteValue(this.KeyValue);
+                }
             }
             catch (Exception ex) { }
         }
