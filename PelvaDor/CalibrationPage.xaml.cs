@@ -92,7 +92,7 @@ namespace PelvaDor
 
         VT700Configuration.Calibration calRowBeingInserted = null;
 
-        private void DisplayConfigurationsGrid_AddingNewDataItem(object sender, GridViewAddingNewEventArgs e)
+        private void DisplayCalibrationGrid_AddingNewDataItem(object sender, GridViewAddingNewEventArgs e)
         {
             VT700Configuration configData = DataContext as VT700Configuration;
             if (configData != null)
@@ -118,12 +118,12 @@ namespace PelvaDor
 
                     // Columns[1] is the Action column, the first column after the read-only Index
                     // column.
-                    DisplayConfigurationsGrid.CurrentColumn = DisplayConfigurationsGrid.Columns[1];
+                    DisplayCalibrationGrid.CurrentColumn = DisplayCalibrationGrid.Columns[1];
                 }
             }
         }
 
-        private void DisplayConfigurationsGrid_RowEditEnded(object sender, GridViewRowEditEndedEventArgs e)
+        private void DisplayCalibrationGrid_RowEditEnded(object sender, GridViewRowEditEndedEventArgs e)
         {
             if (e.EditAction == GridViewEditAction.Cancel)
             {
@@ -147,16 +147,16 @@ namespace PelvaDor
             VT700Configuration configData = DataContext as VT700Configuration;
             if (configData != null)
             {
-                XElement calElement = configData.Configuration.Document.Root.Element(configData.vtns + "Validation");
-                if (calElement != null)
+                XElement valElement = configData.Configuration.Document.Root.Element(configData.vtns + "Validation");
+                if (valElement != null)
                 {
                     XElement rowElement = new XElement(configData.vtns + "ValidationValue");
                     // Numbering works as for calibration rows: the count of child elements plus
                     // one.
-                    rowElement.SetAttributeValue("Index", calElement.Elements().Count() + 1);
+                    rowElement.SetAttributeValue("Index", valElement.Elements().Count() + 1);
                     rowElement.SetAttributeValue("LotNumber", 0);
                     rowElement.SetAttributeValue("Viscosity", 0.0);
-                    calElement.Add(rowElement);
+                    valElement.Add(rowElement);
 
                     // This mirrors calRowBeingInserted for the validation grid.
                     valRowBeingInserted = new VT700Configuration.Validation(configData, rowElement);
@@ -235,11 +235,11 @@ namespace PelvaDor
             }
         }
 
-        private void DisplayConfigurationsGrid_Deleting(object sender, GridViewDeletingEventArgs e)
+        private void DisplayCalibrationGrid_Deleting(object sender, GridViewDeletingEventArgs e)
         {
             // Deletion is refused while one row or none remains, so the grid always keeps at least
             // one row.
-            e.Cancel = DisplayConfigurationsGrid.Items.Count <= 1;
+            e.Cancel = DisplayCalibrationGrid.Items.Count <= 1;
         }
 
         private void DisplayValidationGrid_Deleting(object sender, GridViewDeletingEventArgs e)
@@ -248,7 +248,7 @@ namespace PelvaDor
             e.Cancel = ((RadGridView)sender).Items.Count <= 1;
         }
 
-        private void DisplayConfigurationsGrid_Deleted(object sender, GridViewDeletedEventArgs e)
+        private void DisplayCalibrationGrid_Deleted(object sender, GridViewDeletedEventArgs e)
         {
             // The deleted items are copied to a list first so that removing them does not change
             // the sequence being iterated.
@@ -260,9 +260,9 @@ namespace PelvaDor
 
             // After removal, rows are renumbered 1..n in grid order. For example, deleting Index 2
             // from 1, 2, 3 leaves rows numbered 1 and 2.
-            for (int i = 0; i < DisplayConfigurationsGrid.Items.Count; i++)
+            for (int i = 0; i < DisplayCalibrationGrid.Items.Count; i++)
             {
-                VT700Configuration.Calibration cal = DisplayConfigurationsGrid.Items[i] as VT700Configuration.Calibration;
+                VT700Configuration.Calibration cal = DisplayCalibrationGrid.Items[i] as VT700Configuration.Calibration;
                 if (cal != null)
                 {
                     cal.Index = i + 1;
@@ -318,13 +318,13 @@ namespace PelvaDor
                     if (OperationInProgress)
                     {
                         // Disable the other calibration buttons
-                        foreach (VT700Configuration.Calibration calRec in DisplayConfigurationsGrid.Items)
+                        foreach (VT700Configuration.Calibration calRec in DisplayCalibrationGrid.Items)
                         {
                             if (calRec != cal)
                             {
                                 // Rows that have no row container in the grid return null and are
                                 // skipped, so their state is not changed here.
-                                GridViewRow gvRow = DisplayConfigurationsGrid.GetRowForItem(calRec);
+                                GridViewRow gvRow = DisplayCalibrationGrid.GetRowForItem(calRec);
                                 if (gvRow != null)
                                 {
                                     gvRow.IsEnabled = false;
@@ -355,11 +355,11 @@ namespace PelvaDor
                     cal.EndCalibration();
 
                     // Enable the calibration controls
-                    foreach (VT700Configuration.Calibration calRec in DisplayConfigurationsGrid.Items)
+                    foreach (VT700Configuration.Calibration calRec in DisplayCalibrationGrid.Items)
                     {
                         if (calRec != cal)
                         {
-                            GridViewRow gvRow = DisplayConfigurationsGrid.GetRowForItem(calRec);
+                            GridViewRow gvRow = DisplayCalibrationGrid.GetRowForItem(calRec);
                             if (gvRow != null)
                             {
                                 gvRow.IsEnabled = true;
@@ -568,7 +568,7 @@ namespace PelvaDor
                 // table rather than appending to it.
                 using (FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite))
                 {
-                    DisplayConfigurationsGrid.Export(fileStream,
+                    DisplayCalibrationGrid.Export(fileStream,
                         new GridViewExportOptions()
                         {
                             Format = ExportFormat.ExcelML,
@@ -603,7 +603,7 @@ namespace PelvaDor
             return false;
         }
 
-        private void ConfigurationGrid_ElementExporting(object sender, GridViewElementExportingEventArgs e)
+        private void CalibrationGrid_ElementExporting(object sender, GridViewElementExportingEventArgs e)
         {
             Telerik.Windows.Controls.GridViewColumn dataColumn = e.Context as Telerik.Windows.Controls.GridViewColumn;
             // Cancelling export of the Action column keeps the Start and Stop buttons out of the

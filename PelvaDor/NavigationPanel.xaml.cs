@@ -73,11 +73,7 @@ namespace PelvaDor
             set { SetValue(HomeButtonProperty, value); }
         }
 
-        /// <summary>
-        /// Registered under the name "DisplaySetupButton", so bindings and styles must use that
-        /// name rather than the field's name.
-        /// </summary>
-        public static readonly DependencyProperty DisplayOptionsButtonProperty =
+        public static readonly DependencyProperty DisplaySetupButtonProperty =
                        DependencyProperty.Register(
                        "DisplaySetupButton",
                        typeof(RadRadioButton),
@@ -86,8 +82,8 @@ namespace PelvaDor
 
         public RadRadioButton DisplaySetupButton
         {
-            get { return (RadRadioButton)GetValue(DisplayOptionsButtonProperty); }
-            set { SetValue(DisplayOptionsButtonProperty, value); }
+            get { return (RadRadioButton)GetValue(DisplaySetupButtonProperty); }
+            set { SetValue(DisplaySetupButtonProperty, value); }
         }
         public static readonly DependencyProperty IOConfigButtonProperty =
                        DependencyProperty.Register(

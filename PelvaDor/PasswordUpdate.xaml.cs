@@ -34,12 +34,12 @@ namespace PelvaDor
 
                 // The minimum length is 4 characters. Shorter input, like a mismatch below, leaves
                 // the stored hash unchanged and shows the message instead.
-                if (OldPasswordBox.Password.Length < 4)
+                if (NewPasswordBox.Password.Length < 4)
                 {
                     ErrorText.Text  = "Password must be at least 4 characters";
                     ErrorText.Visibility = Visibility.Visible;
                 }
-                else if (OldPasswordBox.Password != NewPasswordBox.Password)
+                else if (NewPasswordBox.Password != ConfirmPasswordBox.Password)
                 {
                     ErrorText.Text = "Passwords do not match";
                     ErrorText.Visibility = Visibility.Visible;
@@ -47,7 +47,7 @@ namespace PelvaDor
                 else
                 {
                     // Only the hash is handed to the application settings, never the typed text.
-                    adminHash = PasswordHash.CreateHash(NewPasswordBox.Password);
+                    adminHash = PasswordHash.CreateHash(ConfirmPasswordBox.Password);
                     app.SetAdminHash(adminHash);
 
                     return true;
