@@ -194,8 +194,7 @@ namespace PelvaDor.Parameters
             try
             {
                 // Returns null when the type has no property of that name.
-                ConfigDataTypeProperty prop = (from ConfigDataTypeProperty property in type.Properties where property.Name == attribute select property).First();
-                return prop;
+                return (from ConfigDataTypeProperty property in type.Properties where property.Name == attribute select property).First();
             }
             catch (Exception)
             {
@@ -211,13 +210,8 @@ namespace PelvaDor.Parameters
         public ConfigDataType ElementType(string path)
         {
             XmlSchemaElement element = ElementAt(path);
-            {
-                // Throws for an unknown path or for a type that was not collected into DataTypes.
-                ConfigDataType type = DataTypes[element.ElementSchemaType.Name];
-                {
-                    return type;
-                }
-            }
+            // Throws for an unknown path or for a type that was not collected into DataTypes.
+            return DataTypes[element.ElementSchemaType.Name];
         }
 
         /// <summary>

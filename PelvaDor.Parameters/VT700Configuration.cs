@@ -136,7 +136,7 @@ namespace PelvaDor.Parameters
                             {
                                 // The density register holds a value scaled by 10000, so 9000
                                 // reads as 0.9.
-                                _densityConversion = (decimal)regvalue[0] / (decimal)10000;
+                                _densityConversion = (decimal)regvalue[0] / 10000;
                             }
                             else
                             {
@@ -266,7 +266,7 @@ namespace PelvaDor.Parameters
                             regvalue[0] = 0;
                             if (config.Connection.ReadRegisters(index, ref regvalue))
                             {
-                                _densityConversion = (decimal)regvalue[0] / (decimal)10000;
+                                _densityConversion = (decimal)regvalue[0] / 10000;
                             }
                             else
                             {
@@ -619,7 +619,7 @@ namespace PelvaDor.Parameters
                             regvalue[0] = 0;
                             if (config.Connection.ReadRegisters(index, ref regvalue))
                             {
-                                _densityConversion = (decimal)regvalue[0] / (decimal)10000;
+                                _densityConversion = (decimal)regvalue[0] / 10000;
                             }
                             else
                             {
@@ -922,7 +922,7 @@ namespace PelvaDor.Parameters
                 regvalue[0] = 0;
                 // Frequency and probe temperature registers are in thousandths, so 12345 reads as
                 // 12.345. The reads run on the GUI thread because they update bound properties.
-                if (owner.Connection.ReadRegisters(freqIndex, ref regvalue)) this.Frequency = (double?)((float)regvalue[0] / (float)1000);
+                if (owner.Connection.ReadRegisters(freqIndex, ref regvalue)) this.Frequency = (float)regvalue[0] / 1000;
                 regvalue[0] = 0;
                 if (owner.Connection.ReadRegisters(add1Index, ref regvalue)) this.ADValue1 = regvalue[0];
                 regvalue[0] = 0;
@@ -1133,7 +1133,7 @@ namespace PelvaDor.Parameters
 					  {
 						regvalue[0] = 0;
 						// Measured viscosity comes in thousandths from the register.
-						if (owner.Connection.ReadRegisters(viscIndex, ref regvalue)) this.MeasuredViscosity = (decimal)((double)regvalue[0] / (double)1000);
+						if (owner.Connection.ReadRegisters(viscIndex, ref regvalue)) this.MeasuredViscosity = (decimal)((double)regvalue[0] / 1000);
 						regvalue[0] = 0;
 						if (owner.Connection.ReadRegisters(probeIndex, ref regvalue)) this.ProbeTemperature = (float)regvalue[0] / 1000;
 					  });
@@ -1440,9 +1440,9 @@ namespace PelvaDor.Parameters
                           DispatcherExtensions.InvokeIfNeeded(guiThread, () =>
                           {
                               regvalue[0] = 0;
-                              if (owner.Connection.ReadRegisters(freqIndex, ref regvalue)) this.Frequency = (double)regvalue[0] / (double)1000;
+                              if (owner.Connection.ReadRegisters(freqIndex, ref regvalue)) this.Frequency = (double)regvalue[0] / 1000;
                               regvalue[0] = 0;
-                              if (owner.Connection.ReadRegisters(phaseIndex, ref regvalue)) this.Phase = (double)regvalue[0] / (double)1000;
+                              if (owner.Connection.ReadRegisters(phaseIndex, ref regvalue)) this.Phase = (double)regvalue[0] / 1000;
                               // The sweep keeps going while the device reports phase 1000 or
                               // frequency 0. The loop starts by writing 1000000 to the phase
                               // register, which reads back as 1000 after the divide by 1000, so a
@@ -1989,7 +1989,7 @@ namespace PelvaDor.Parameters
         foreach (XAttribute attr in element.Attributes())
         {
           // Index only numbers the rows and has no register of its own to write.
-          if (attr.Name == (XName)"Index") continue; // don't label calmat index elements as attributes that need to be written
+          if (attr.Name == "Index") continue; // don't label calmat index elements as attributes that need to be written
           var key = PathOf(attr, Configuration);
           Changes[key] = attr;
         }
@@ -2136,8 +2136,7 @@ namespace PelvaDor.Parameters
   {
     get
     {
-      IEnumerable<XAttribute> units = Configuration.Root.Element(vtns + "Units").Attributes();
-      return units;
+      return Configuration.Root.Element(vtns + "Units").Attributes();
     }
   }
 
@@ -2152,7 +2151,7 @@ namespace PelvaDor.Parameters
       parameter = "Temperature";
 	else if (parameter == "Frequency")
 	  return "Hz";
-    return this.Units.Where(u => u.Name == (XName)parameter).Select(u => u.Value).FirstOrDefault() ?? "(unknown)";
+    return this.Units.Where(u => u.Name == parameter).Select(u => u.Value).FirstOrDefault() ?? "(unknown)";
   }
 
 	/// <summary>
@@ -2231,8 +2230,7 @@ namespace PelvaDor.Parameters
 	{
 		get
 		{
-			XElement e = Configuration.Root.Element(vtns + "Options");
-			return new MiscOptions(e);
+			return new MiscOptions(Configuration.Root.Element(vtns + "Options"));
 		}
 	}
 
@@ -2360,9 +2358,9 @@ namespace PelvaDor.Parameters
       {
 		// The kept placeholder is reset to value 0.0 and index 1, keeps its LotNumber, and loses
 		// every other attribute.
-		if (attr.Name == (XName)attributeName) attr.Value = "0.0";
-		else if (attr.Name == (XName)"Index") attr.Value = "1";
-		else if (attr.Name != (XName)"LotNumber") attr.Remove();
+		if (attr.Name == attributeName) attr.Value = "0.0";
+		else if (attr.Name == "Index") attr.Value = "1";
+		else if (attr.Name != "LotNumber") attr.Remove();
       }
 	}
   }
@@ -2928,6 +2926,6 @@ namespace PelvaDor.Parameters
 		}
 	}
 
-	public XNamespace vtns = (XNamespace)"http://tempuri.org/VT700.xsd";
+	public XNamespace vtns = "http://tempuri.org/VT700.xsd";
 }
 }

@@ -26,8 +26,8 @@ namespace PelvaDor
 
             // Ordering uses the partner's last accepted value; until it has one, only number and
             // sign are checked.
-            if (OtherValidator != null && OtherValidator != null)
-                if (OtherValidator.CurrentValue != null && OtherValidator.CurrentValue != null)
+            if (OtherValidator != null)
+                if (OtherValidator.CurrentValue != null)
                 {
                     if (IsMax)
                     {

@@ -24,10 +24,8 @@ namespace PelvaDor
                 {
                     return false;
                 }
-                int keyValue = 0;
-
 				// The stored value must be a DWORD; any other kind makes this cast throw.
-				keyValue = (int) keyValueObj;
+				int keyValue = (int) keyValueObj;
                 
                 // any non-zero value is true
                 return keyValue != 0;
@@ -120,7 +118,7 @@ namespace PelvaDor
                     subKey.DeleteValue(this.KeyValue);
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
     }
 }

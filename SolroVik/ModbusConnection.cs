@@ -18,7 +18,7 @@ namespace SolroVik
         public static readonly DependencyProperty SerialPortProperty =
                DependencyProperty.Register(
                "SerialPort", typeof(string), typeof(ModbusConnection),
-               new UIPropertyMetadata((PropertyChangedCallback)null));
+               new UIPropertyMetadata(null));
 
         public string SerialPort
         {
