@@ -393,7 +393,7 @@ namespace PelvaDor
                     OperationInProgress = val.BeginValidation(this.Dispatcher);
                     if (OperationInProgress)
                     {
-                        // Disable the other calibration buttons
+                        // Disable the other validation buttons
                         foreach (VT700Configuration.Validation valRec in DisplayValidationGrid.Items)
                         {
                             if (valRec != val)
@@ -422,7 +422,7 @@ namespace PelvaDor
 
                     OperationInProgress = false;
 
-                    // Enable the calibration controls
+                    // Enable the validation controls
                     foreach (VT700Configuration.Validation valRec in DisplayValidationGrid.Items)
                     {
                         if (valRec != val)
@@ -531,7 +531,7 @@ namespace PelvaDor
         /// </summary>
         private bool SaveDataset(VT700Configuration config, string baseFolder)
         {
-            // Altenate folder not set - do nothing
+            // Alternate folder not set - do nothing
             if (baseFolder == null)
             {
                 return true;
